@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using RenraVo.DecorationSubstitutions;
 using Vintagestory.API.Common;
 using Vintagestory.API.Config;
 using Vintagestory.API.Datastructures;
@@ -272,7 +271,7 @@ public sealed class SamplerGenMaps : ModSystem
     /// Generates one map the way a server does, for comparing a generator against a copy. Forest and shrub are handed a climate map of the
     /// region as their input, the others generate their padded region directly.
     /// </summary>
-    private static int[] Generate(int regionSize, Layer layer, MapLayerBase generator, MapLayerBase climateGenerator, (int, int) region)
+    internal static int[] Generate(int regionSize, Layer layer, MapLayerBase generator, MapLayerBase climateGenerator, (int, int) region)
     {
         // Scale and padding per layer, as the server generates them. Upheaval uses the climate
         // map's scale.
@@ -358,7 +357,7 @@ public sealed class SamplerGenMaps : ModSystem
     }
 
     /// <summary>The maps a world generator can produce.</summary>
-    private enum Layer
+    internal enum Layer
     {
         /// <summary>
         /// Order matters: Choose relies on Climate being chosen before Forest and Shrub. The values

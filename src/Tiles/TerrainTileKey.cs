@@ -8,8 +8,8 @@ namespace RenraVo.Tiles;
 public readonly record struct TerrainTileKey(int Step, int TileX, int TileZ)
 {
 	public const int Cells = 128;
-	public const int Samples = Cells + 1; // shared with neighbours on every side
-	public const int ColumnCount = Samples * Samples;
+	public const int SamplesPerSide = Cells + 1; // shared with neighbours on every side
+	public const int ColumnCount = SamplesPerSide * SamplesPerSide;
 
 	public const int MinStep = 1;
 	public const int MaxStep = 64;

@@ -124,7 +124,7 @@ public sealed partial class TerrainTileSystem
     {
         var api = capi!;
         var core = client!;
-        return Fetch((int)args[0], (int)args[1], TerrainTileConfig.SquareRadiusWithin(8), api.World.Player.Entity.Pos, () =>
+        return Fetch((int)args[0], (int)args[1], 8, api.World.Player.Entity.Pos, () =>
         {
             // Taken when Fetch calls this, before any tile is asked for. The returned closure
             // reports the differences.
