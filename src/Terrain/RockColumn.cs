@@ -48,6 +48,8 @@ public static class RockColumn
                 {
                     var blocks = (int)toMine;
                     loss[g] += blocks;
+                    // The whole run is placed at once, so the next pass moves on to the next stratum.
+                    toMine = -1;
                     if (topDown)
                     {
                         if (j == height) return -1;

@@ -45,7 +45,7 @@ namespace Vintagestory.ServerMods
         {
             var api = this.api!;
             var world = api.WorldManager;
-            long seed = world.Seed;
+            var seed = world.Seed;
             var config = world.SaveGame.WorldConfiguration;
             var landcover = config.GetString("landcover", "1").ToFloat(1f);
             var oceanScaleMul = config.GetString("oceanscale", "1").ToFloat(1f);

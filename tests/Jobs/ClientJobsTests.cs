@@ -100,7 +100,7 @@ public class ClientJobsTests
         string? refusal = null;
         game.OnClient(() => client.RequestTile(64, 62, 62, 0, _ => { }, why => refusal = why));
         game.Disconnect();
-        Assert.True(SpinWait.SpinUntil(() => refusal != null, Games.Patience));
+        Assert.True(SpinWait.SpinUntil(() => refusal != null && changed > 0, Games.Patience));
         Assert.Equal(1, changed);
         Assert.False(client.Available);
         Assert.Equal("Disconnected from the server.", client.UnavailableReason);

@@ -43,7 +43,7 @@ public class RockColumnTests
     public void SedimentaryStrataThinAboveSeaLevelOnly()
     {
         RockStratumShape[] strata = [Up(0, sedimentary: true), Up(1)];
-        Assert.Equal(0, Top(8, strata, [10, 50], seaLevel: 8));
+        Assert.Equal(1, Top(6, strata, [4, 50], seaLevel: 20)); // below sea level: not thickened either
         Assert.Equal(1, Top(8, strata, [10, 50], seaLevel: 0)); // 10 - 8 / 2 = 6 blocks
         Assert.Equal(0, Top(6, strata, [10, 50], seaLevel: 0)); // 10 - 6 / 2 = 7 blocks
     }

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Globalization;
 using RenraVo.Tiles;
 using Xunit;
 
@@ -11,13 +12,19 @@ internal static class RuleFixtures
 
     public static TerrainColumnSample Noisy(int x, int z)
     {
-        var h = (ulong)(uint)x * 0x9E3779B97F4A7C15UL ^ (ulong)(uint)z * 0xC2B2AE3D27D4EB4FUL;
-        h ^= h >> 31; h *= 0xBF58476D1CE4E5B9UL; h ^= h >> 29; h *= 0x94D049BB133111EBUL; h ^= h >> 32;
+        var h = Mix((ulong)(uint)x * 0x9E3779B97F4A7C15UL ^ (ulong)(uint)z * 0xC2B2AE3D27D4EB4FUL);
+        var g = Mix(h);
         return new TerrainColumnSample
         {
-            Height = (int)(h & 0x7FFF), ClimateColor = (int)(h >> 15) & 0xFFFFFF, Rainfall = (h >> 39 & 0xFF) / 255f,
-            ForestDensity = (h >> 47 & 0xFFFF) / 65535f, ShrubDensity = (h >> 3 & 0xFFFF) / 65535f, TopRock = (h >> 60) < 8 ? "game:rock-granite" : "",
+            Height = (short)h, ClimateColor = (int)(h >> 16) & 0xFFFFFF, Rainfall = (h >> 40 & 0xFF) / 255f, ForestDensity = (h >> 48) / 65535f,
+            ShrubDensity = (g & 0xFFFF) / 65535f, TopRock = "game:rock-" + ((g >> 16) % 200).ToString(CultureInfo.InvariantCulture),
         };
+    }
+
+    private static ulong Mix(ulong h)
+    {
+        h ^= h >> 31; h *= 0xBF58476D1CE4E5B9UL; h ^= h >> 29; h *= 0x94D049BB133111EBUL;
+        return h ^ h >> 32;
     }
 
     public static TerrainTile Tile(TerrainTileKey key)

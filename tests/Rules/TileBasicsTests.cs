@@ -43,12 +43,13 @@ public class TileBasicsTests
     {
         var tile = new TerrainTile(new TerrainTileKey(1, 0, 0));
         tile.Set(0, new TerrainColumnSample { Height = 40_000, ClimateColor = 0x7F123456, Rainfall = 0.5f, ForestDensity = 0.5f, ShrubDensity = 2f });
-        tile.Set(1, new TerrainColumnSample { Height = -40_000, Rainfall = float.NaN, ForestDensity = float.PositiveInfinity, ShrubDensity = -1f });
+        tile.Set(1, new TerrainColumnSample { Height = -40_000, Rainfall = float.PositiveInfinity, ForestDensity = float.PositiveInfinity, ShrubDensity = float.NaN });
+        tile.Set(2, new TerrainColumnSample { Rainfall = float.NaN, ShrubDensity = -1f });
         Assert.Equal([(short)32767, (short)-32768], tile.Height[..2]);
         Assert.Equal(0x123456, tile.ClimateColor(0));
-        Assert.Equal([(byte)128, (byte)0], tile.Rainfall[..2]);
+        Assert.Equal([(byte)128, (byte)0, (byte)0], tile.Rainfall[..3]);
         Assert.Equal([(ushort)32768, (ushort)0], tile.Forest[..2]);
-        Assert.Equal([(ushort)65535, (ushort)0], tile.Shrub[..2]);
+        Assert.Equal([(ushort)65535, (ushort)0, (ushort)0], tile.Shrub[..3]);
         Assert.Equal(0x12 / 255f, tile.Column(0).Temperature);
     }
 

@@ -89,9 +89,9 @@ public class TileClientCoreTests
         Request(2, 0);
         Request(3, 0); // held: two already on the server
         core.Tick(true, 10);
-        core.OnRefused(TerrainTileRefused.For([K(1), K(9)], "too far"));
+        core.OnRefused(TerrainTileRefused.For([K(1), K(3), K(9)], "too far")); // 3 is held, 9 never asked: both ignored
         Assert.Equal(["1: too far"], refused);
-        Assert.Equal((2L, 1), (core.Refused, core.OnServer));
+        Assert.Equal((3L, 1, 1), (core.Refused, core.OnServer, core.Held));
 
         core.Tick(false, 20);
         Assert.Equal(["1: too far", "2: Disconnected from the server.", "3: Disconnected from the server."], refused.Order());

@@ -21,10 +21,11 @@ public sealed class TileDiskCacheTests : IDisposable
         RuleFixtures.Until(() => cache.Ready);
         foreach (var (key, data) in tiles[..5]) cache.Store(key, data);
 
-        var read = new TaskCompletionSource<byte[]?>();
-        Assert.True(cache.TryRead(tiles[0].Key, read.SetResult)); // now the most recently used
-        Assert.True(read.Task.Wait(10_000));
-        Assert.Equal(tiles[0].Data, read.Task.Result);
+        byte[]? read = null;
+        using var done = new ManualResetEventSlim();
+        Assert.True(cache.TryRead(tiles[0].Key, bytes => { read = bytes; done.Set(); })); // now the most recently used
+        Assert.True(done.Wait(10_000));
+        Assert.Equal(tiles[0].Data, read);
 
         cache.Store(tiles[5].Key, tiles[5].Data);
         Assert.Equal([true, false, true, true, true, true], tiles.Select(tile => cache.Contains(tile.Key)));

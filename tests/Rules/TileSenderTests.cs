@@ -82,9 +82,8 @@ public class TileSenderTests
         Tick(1 << 20);
         Assert.Equal([(1, 50_000), (1, 50_000), (1, 1000)], data.Select(d => (d.TileX, d.Total)));
         Assert.True(sender.OnItsWay("u", Key(1)));
-        sender.OnReceived("u", Receipt(1)); // the first copy's receipt leaves the fresh one on its way
-        Assert.True(sender.OnItsWay("u", Key(1)));
-        sender.OnReceived("u", Receipt(1));
+        sender.Withdraw("u", Key(1)); // both copies unacknowledged, now unwanted
+        sender.OnReceived("u", Receipt(1)); // the first copy's receipt does not settle the second
         Assert.False(sender.OnItsWay("u", Key(1)));
     }
 }

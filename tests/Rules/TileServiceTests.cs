@@ -72,7 +72,7 @@ public class TileServiceTests
         owners["p"] = new TerrainTileOwner(true, "", true, 10_000, 10_000);
         refused.Clear();
         service.Tick();
-        Assert.Equal([K(7), K(3, 8)], refused.Select(r => r.Key).Order());
+        Assert.Equal([K(7), K(3, 8)], refused.Select(r => r.Key).OrderBy(key => key.Step));
         Assert.All(refused, r => Assert.Equal("p", r.Owner));
         Assert.Equal(0, service.WantedBy("p"));
     }
