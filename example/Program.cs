@@ -30,6 +30,8 @@ for (var i = 0; i < args.Length; i++)
 }
 
 using var game = StandInGame.Start(options);
+// As a player's loading screen does, the client has its first exchange with the server before anything is typed.
+Thread.Sleep(TimeSpan.FromSeconds(1));
 while (Console.ReadLine() is { } typed)
 {
     var line = typed.Trim();
