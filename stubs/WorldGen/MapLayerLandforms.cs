@@ -44,26 +44,20 @@ namespace Vintagestory.ServerMods
 
         public override int[] GenLayer(int xCoord, int zCoord, int sizeX, int sizeZ)
         {
-            CheckSize(sizeX, sizeZ);
-            var map = new int[sizeX * sizeZ];
-            for (var x = 0; x < sizeX; x++)
+            return Fill(sizeX, sizeZ, (x, z) =>
             {
-                for (var z = 0; z < sizeZ; z++)
-                {
-                    // The wobble is sampled at the cell itself and truncated toward zero.
-                    var offsetX = (int)(wobbleIntensity * noisegenX.Noise(xCoord + x, zCoord + z) * 1.2f);
-                    var offsetZ = (int)(wobbleIntensity * noisegenY.Noise(xCoord + x, zCoord + z) * 1.2f);
-                    var worldX = xCoord + x + offsetX;
-                    var worldZ = zCoord + z + offsetZ;
-                    // Landform cells over climateMapScale are climate noise cells when landformMapScale equals
-                    // climateMapSubScale; the division is an integer one.
-                    var climate = climateNoise.GetLerpedClimateAt(worldX / TerraGenConfig.climateMapScale, worldZ / TerraGenConfig.climateMapScale);
-                    var rain = (climate >> 8) & 0xff;
-                    var temperature = Climate.GetScaledAdjustedTemperature((climate >> 16) & 0xff, 0);
-                    map[z * sizeX + x] = picker.GetLandformIndexAt(worldX, worldZ, temperature, rain);
-                }
-            }
-            return map;
+                // The wobble is sampled at the cell itself and truncated toward zero.
+                var offsetX = (int)(wobbleIntensity * noisegenX.Noise(xCoord + x, zCoord + z) * 1.2f);
+                var offsetZ = (int)(wobbleIntensity * noisegenY.Noise(xCoord + x, zCoord + z) * 1.2f);
+                var worldX = xCoord + x + offsetX;
+                var worldZ = zCoord + z + offsetZ;
+                // Landform cells over climateMapScale are climate noise cells when landformMapScale equals
+                // climateMapSubScale; the division is an integer one.
+                var climate = climateNoise.GetLerpedClimateAt(worldX / TerraGenConfig.climateMapScale, worldZ / TerraGenConfig.climateMapScale);
+                var rain = (climate >> 8) & 0xff;
+                var temperature = Climate.GetScaledAdjustedTemperature((climate >> 16) & 0xff, 0);
+                return picker.GetLandformIndexAt(worldX, worldZ, temperature, rain);
+            });
         }
 
         /// <summary>The draws: a parent landform by weight among those the climate allows, then maybe one of its mutations.</summary>

@@ -28,21 +28,15 @@ namespace Vintagestory.ServerMods
 
         public override int[] GenLayer(int xCoord, int zCoord, int sizeX, int sizeZ)
         {
-            CheckSize(sizeX, sizeZ);
-            var result = new int[sizeX * sizeZ];
             double sub = TerraGenConfig.climateMapSubScale;
-            for (var z = 0; z < sizeZ; z++)
+            return Fill(sizeX, sizeZ, (x, z) =>
             {
-                for (var x = 0; x < sizeX; x++)
-                {
-                    var cellX = xCoord + x;
-                    var cellZ = zCoord + z;
-                    var offsetX = WobbleCells * wobbleX.Noise(cellX, cellZ);
-                    var offsetZ = WobbleCells * wobbleZ.Noise(cellX, cellZ);
-                    result[z * sizeX + x] = climateNoise.GetLerpedClimateAt((cellX + offsetX) / sub, (cellZ + offsetZ) / sub);
-                }
-            }
-            return result;
+                var cellX = xCoord + x;
+                var cellZ = zCoord + z;
+                var offsetX = WobbleCells * wobbleX.Noise(cellX, cellZ);
+                var offsetZ = WobbleCells * wobbleZ.Noise(cellX, cellZ);
+                return climateNoise.GetLerpedClimateAt((cellX + offsetX) / sub, (cellZ + offsetZ) / sub);
+            });
         }
     }
 
@@ -58,14 +52,7 @@ namespace Vintagestory.ServerMods
         }
 
         public override int[] GenLayer(int xCoord, int zCoord, int sizeX, int sizeZ)
-        {
-            CheckSize(sizeX, sizeZ);
-            var result = new int[sizeX * sizeZ];
-            for (var z = 0; z < sizeZ; z++)
-                for (var x = 0; x < sizeX; x++)
-                    result[z * sizeX + x] = GameMath.Clamp((int)(255 * (noise.Noise(xCoord + x, zCoord + z) * 2.5 - 0.25)), 0, 255);
-            return result;
-        }
+            => Fill(sizeX, sizeZ, (x, z) => GameMath.Clamp((int)(255 * (noise.Noise(xCoord + x, zCoord + z) * 2.5 - 0.25)), 0, 255));
     }
 
     /// <summary>
@@ -101,32 +88,26 @@ namespace Vintagestory.ServerMods
 
         public override int[] GenLayer(int xCoord, int zCoord, int sizeX, int sizeZ)
         {
-            CheckSize(sizeX, sizeZ);
-            var result = new int[sizeX * sizeZ];
-            for (var z = 0; z < sizeZ; z++)
+            return Fill(sizeX, sizeZ, (x, z) =>
             {
-                for (var x = 0; x < sizeX; x++)
+                var cellX = xCoord + x;
+                var cellZ = zCoord + z;
+                var ocean = (noise.Noise(cellX, cellZ) - threshold) * 4;
+                if (ocean > 0)
                 {
-                    var cellX = xCoord + x;
-                    var cellZ = zCoord + z;
-                    var ocean = (noise.Noise(cellX, cellZ) - threshold) * 4;
-                    if (ocean > 0)
+                    // The cell's centre, in blocks.
+                    var blockX = (cellX + 0.5) * scale;
+                    var blockZ = (cellZ + 0.5) * scale;
+                    foreach (var land in requireLandAt)
                     {
-                        // The cell's centre, in blocks.
-                        var blockX = (cellX + 0.5) * scale;
-                        var blockZ = (cellZ + 0.5) * scale;
-                        foreach (var land in requireLandAt)
-                        {
-                            var dx = blockX - (land.X + landOffset);
-                            var dz = blockZ - (land.Z + landOffset);
-                            var distance = Math.Sqrt(dx * dx + dz * dz);
-                            if (distance < FadeRadius) ocean *= Math.Max(0, (distance - LandRadius) / (FadeRadius - LandRadius));
-                        }
+                        var dx = blockX - (land.X + landOffset);
+                        var dz = blockZ - (land.Z + landOffset);
+                        var distance = Math.Sqrt(dx * dx + dz * dz);
+                        if (distance < FadeRadius) ocean *= Math.Max(0, (distance - LandRadius) / (FadeRadius - LandRadius));
                     }
-                    result[z * sizeX + x] = GameMath.Clamp((int)(255 * ocean), 0, 255);
                 }
-            }
-            return result;
+                return GameMath.Clamp((int)(255 * ocean), 0, 255);
+            });
         }
     }
 
@@ -155,25 +136,19 @@ namespace Vintagestory.ServerMods
 
         public override int[] GenLayer(int xCoord, int zCoord, int sizeX, int sizeZ)
         {
-            CheckSize(sizeX, sizeZ);
             var input = inputMap ?? throw new InvalidOperationException("The forest layer reads a climate map, and was given none (SetInputMap).");
             var output = outputMap!;
             if (output.InnerSize <= 0) throw new InvalidOperationException($"The forest layer's output map has no inner part ({output.Size} cells, padding {output.TopLeftPadding} and {output.BottomRightPadding}).");
             var step = (float)input.InnerSize / output.InnerSize;
-            var result = new int[sizeX * sizeZ];
-            for (var z = 0; z < sizeZ; z++)
+            return Fill(sizeX, sizeZ, (x, z) =>
             {
-                for (var x = 0; x < sizeX; x++)
-                {
-                    var climate = input.GetUnpaddedColorLERPed(x * step, z * step);
-                    var rain = ((climate >> 8) & 0xff) / 255.0;
-                    var degrees = Climate.GetScaledAdjustedTemperature((climate >> 16) & 0xff, 0);
-                    var mildness = Math.Clamp(1 - Math.Abs(degrees - 15) / 30.0, 0, 1);
-                    var patch = Math.Clamp(0.6 + noise.Noise(xCoord + x, zCoord + z) * 1.5, 0, 1.4);
-                    result[z * sizeX + x] = GameMath.Clamp((int)(255 * rain * mildness * patch), 0, 255);
-                }
-            }
-            return result;
+                var climate = input.GetUnpaddedColorLERPed(x * step, z * step);
+                var rain = ((climate >> 8) & 0xff) / 255.0;
+                var degrees = Climate.GetScaledAdjustedTemperature((climate >> 16) & 0xff, 0);
+                var mildness = Math.Clamp(1 - Math.Abs(degrees - 15) / 30.0, 0, 1);
+                var patch = Math.Clamp(0.6 + noise.Noise(xCoord + x, zCoord + z) * 1.5, 0, 1.4);
+                return GameMath.Clamp((int)(255 * rain * mildness * patch), 0, 255);
+            });
         }
     }
 
@@ -203,20 +178,14 @@ namespace Vintagestory.ServerMods
 
         public override int[] GenLayer(int xCoord, int zCoord, int sizeX, int sizeZ)
         {
-            CheckSize(sizeX, sizeZ);
-            var result = new int[sizeX * sizeZ];
-            for (var z = 0; z < sizeZ; z++)
+            return Fill(sizeX, sizeZ, (x, z) =>
             {
-                for (var x = 0; x < sizeX; x++)
-                {
-                    var cellX = xCoord + x;
-                    var cellZ = zCoord + z;
-                    var patchX = (int)Math.Floor((cellX + WobbleCells * wobbleX.Noise(cellX, cellZ)) / PatchCells);
-                    var patchZ = (int)Math.Floor((cellZ + WobbleCells * wobbleZ.Noise(cellX, cellZ)) / PatchCells);
-                    result[z * sizeX + x] = Pick(patchX, patchZ);
-                }
-            }
-            return result;
+                var cellX = xCoord + x;
+                var cellZ = zCoord + z;
+                var patchX = (int)Math.Floor((cellX + WobbleCells * wobbleX.Noise(cellX, cellZ)) / PatchCells);
+                var patchZ = (int)Math.Floor((cellZ + WobbleCells * wobbleZ.Noise(cellX, cellZ)) / PatchCells);
+                return Pick(patchX, patchZ);
+            });
         }
 
         private int Pick(int patchX, int patchZ)
@@ -254,19 +223,13 @@ namespace Vintagestory.ServerMods
 
         public override int[] GenLayer(int xCoord, int zCoord, int sizeX, int sizeZ)
         {
-            CheckSize(sizeX, sizeZ);
-            var result = new int[sizeX * sizeZ];
-            for (var z = 0; z < sizeZ; z++)
+            return Fill(sizeX, sizeZ, (x, z) =>
             {
-                for (var x = 0; x < sizeX; x++)
-                {
-                    var thickness = 0.0;
-                    for (var i = 0; i < thresholds.Length; i++)
-                        thickness += Math.Max(0, noise.OctaveNoise(i, xCoord + x, zCoord + z) - thresholds[i]);
-                    result[z * sizeX + x] = (int)Math.Min(thickness, int.MaxValue);
-                }
-            }
-            return result;
+                var thickness = 0.0;
+                for (var i = 0; i < thresholds.Length; i++)
+                    thickness += Math.Max(0, noise.OctaveNoise(i, xCoord + x, zCoord + z) - thresholds[i]);
+                return (int)Math.Min(thickness, int.MaxValue);
+            });
         }
     }
 

@@ -60,11 +60,19 @@ namespace Vintagestory.ServerMods
         /// </summary>
         public virtual void SetInputMap(IntDataMap2D inputMap, IntDataMap2D outputMap) { }
 
-        /// <summary>Checks a rectangle's size before generating it.</summary>
-        protected static void CheckSize(int sizeX, int sizeZ)
+        /// <summary>
+        /// The rectangle every layer's <see cref="GenLayer"/> returns, its size checked first: each cell's value from
+        /// its place (x, z) in the rectangle, at index z × sizeX + x.
+        /// </summary>
+        protected static int[] Fill(int sizeX, int sizeZ, Func<int, int, int> cell)
         {
             if (sizeX < 0 || sizeZ < 0 || (long)sizeX * sizeZ > 1 << 26)
                 throw new ArgumentOutOfRangeException(nameof(sizeX), $"Can't generate a map of {sizeX} × {sizeZ} cells.");
+            var result = new int[sizeX * sizeZ];
+            for (var z = 0; z < sizeZ; z++)
+                for (var x = 0; x < sizeX; x++)
+                    result[z * sizeX + x] = cell(x, z);
+            return result;
         }
     }
 

@@ -1,3 +1,4 @@
+using RenraVo.Tests.Rules;
 using RenraVo.Tiles;
 using Xunit;
 
@@ -16,14 +17,8 @@ public class FailingSamplerTests
             (x, z) => broken ? throw new InvalidOperationException("no generators") : new TerrainColumnSample { Height = 100 },
             null, new TerrainTileService.Settings(1, 16, 64, 1 << 20), _ => TerrainTileOwner.Unlimited,
             (_, key, _) => made.Add(key), (_, key, reason) => refusals.Add((key, reason)), clock: () => now);
-        void TickUntil(Func<bool> done)
-        {
-            for (var i = 0; i < 2000 && !done(); i++) { service.Tick(); Thread.Sleep(1); }
-            Assert.True(done());
-        }
-
         for (var x = 0; x < TerrainTileService.BrokenAfterFailures; x++) service.Want("a", new TerrainTileKey(1, x, 0), 0);
-        TickUntil(() => service.FailureReason != null);
+        RuleFixtures.Until(() => service.FailureReason != null, service.Tick);
         Assert.Equal(TerrainTileService.BrokenAfterFailures, refusals.Count);
         Assert.All(refusals, refusal => Assert.StartsWith("The terrain sampler failed on this tile: no generators", refusal.Reason));
         service.Want("a", new TerrainTileKey(1, 20, 0), 0);
@@ -37,6 +32,6 @@ public class FailingSamplerTests
         service.Tick();
         Assert.Null(service.FailureReason);
         service.Want("a", new TerrainTileKey(1, 21, 0), 0);
-        TickUntil(() => made.Count == 1);
+        RuleFixtures.Until(() => made.Count == 1, service.Tick);
     }
 }
