@@ -329,7 +329,7 @@ public sealed partial class TerrainTileSystem
         // Without a service, only the reason is shown.
         if (service == null) return "The terrain tile service is not running: " + UnavailableReason;
         var text = new StringBuilder();
-        text.Append(CultureInfo.InvariantCulture, $"Terrain tiles, identity {Identity[..12]}, network sampling {(config.NetworkSampling ? "on" : "off")}, game process at {cpuPercent:0}% CPU.\n");
+        text.Append(CultureInfo.InvariantCulture, $"Terrain tiles, identity {serviceIdentity[..12]}, network sampling {(config.NetworkSampling ? "on" : "off")}, game process at {cpuPercent:0}% CPU.\n");
         text.Append(service.Describe());
         text.Append(CultureInfo.InvariantCulture, $"\nSent: {sender!.TilesSent} tiles, {sender.BytesSent / 1048576.0:0.0} MiB, and {sender.TilesRefused} refusals in {sender.RefusalsSent} message(s), to {sender.Clients} client(s) seen.");
         return text.ToString();

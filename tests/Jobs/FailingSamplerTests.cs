@@ -1,37 +1,39 @@
-using RenraVo.Tests.Rules;
 using RenraVo.Tiles;
+using Vintagestory.ServerMods;
 using Xunit;
 
 namespace RenraVo.Tests.Jobs;
 
+[Collection("game")]
 public class FailingSamplerTests
 {
-    [Fact]
-    public void SamplerBreaksAfterEightFailuresInARowAndRecoversWhenItSamplesAgain()
+    /// <summary>Another mod's forest generator, which fails.</summary>
+    private sealed class FailingForest() : MapLayerBase(1)
     {
-        var broken = true;
-        long now = 0;
-        var refusals = new List<(TerrainTileKey Key, string Reason)>();
-        var made = new List<TerrainTileKey>();
-        using var service = new TerrainTileService(1 << 20, 1 << 20,
-            (x, z) => broken ? throw new InvalidOperationException("no generators") : new TerrainColumnSample { Height = 100 },
-            null, new TerrainTileService.Settings(1, 16, 64, 1 << 20), _ => TerrainTileOwner.Unlimited,
-            (_, key, _) => made.Add(key), (_, key, reason) => refusals.Add((key, reason)), clock: () => now);
-        for (var x = 0; x < TerrainTileService.BrokenAfterFailures; x++) service.Want("a", new TerrainTileKey(1, x, 0), 0);
-        RuleFixtures.Until(() => service.FailureReason != null, service.Tick);
-        Assert.Equal(TerrainTileService.BrokenAfterFailures, refusals.Count);
-        Assert.All(refusals, refusal => Assert.StartsWith("The terrain sampler failed on this tile: no generators", refusal.Reason));
-        service.Want("a", new TerrainTileKey(1, 20, 0), 0);
-        Assert.Equal(service.FailureReason, refusals[^1].Reason);
-        Assert.Contains("failed on 8 tiles in a row", service.FailureReason);
+        public override int[] GenLayer(int xCoord, int zCoord, int sizeX, int sizeZ) => throw new InvalidOperationException("no forest here");
+    }
 
-        broken = false;
-        service.Tick();
-        Assert.NotNull(service.FailureReason);
-        now += TerrainTileService.RetryMilliseconds;
-        service.Tick();
-        Assert.Null(service.FailureReason);
-        service.Want("a", new TerrainTileKey(1, 21, 0), 0);
-        RuleFixtures.Until(() => made.Count == 1, service.Tick);
+    [Fact]
+    public void AFailingGeneratorTurnsTheServiceOffAndTilesSaysWhy()
+    {
+        using var game = Games.Start(Games.NewData());
+        game.Line("the server serves terrain tiles, identity");
+        var server = TerrainTileSystem.ServerInstance!;
+        var identity = server.Identity;
+        var changed = 0;
+        TerrainTileSystem.ClientInstance!.AvailabilityChanged += () => changed++;
+        var refusals = 0;
+        game.OnServer(() =>
+        {
+            game.Server.ModLoader.GetModSystem<GenMaps>()!.forestGen = new FailingForest();
+            TerrainSamplerMod.Instance!.Settle();
+            for (var x = 0; x < 10; x++) server.RequestTile(1, 4000 + x, 4000, 0, _ => { }, _ => refusals++);
+        });
+        game.Line("the server does not serve terrain tiles: The terrain sampler failed on 8 tiles in a row");
+        Assert.True(SpinWait.SpinUntil(() => refusals == 10 && changed == 1, Games.Patience));
+        Assert.False(server.Available);
+        var tiles = game.ServerCommand("terrainsampler tiles");
+        Assert.StartsWith("Terrain tiles, identity " + identity[..12], tiles);
+        Assert.Contains("Off: The terrain sampler failed on 8 tiles in a row", tiles);
     }
 }

@@ -134,4 +134,27 @@ public class TileServiceTests
         RuleFixtures.Until(() => ready.Count == 2, service.Tick);
         Assert.Equal(8, refused.Count);
     }
+
+    [Fact]
+    public void EightFailuresInARowBreakTheSamplerUntilItSamplesAgain()
+    {
+        var broken = true;
+        using var service = Service((x, z) => broken ? throw new InvalidOperationException("no generators") : RuleFixtures.Noisy(x, z));
+        for (var x = 0; x < TerrainTileService.BrokenAfterFailures; x++) service.Want("a", K(x), 0);
+        RuleFixtures.Until(() => service.FailureReason != null, service.Tick);
+        Assert.Equal(TerrainTileService.BrokenAfterFailures, refused.Count);
+        Assert.All(refused, r => Assert.StartsWith(Failed("no generators"), r.Reason));
+        service.Want("a", K(20), 0);
+        Assert.Equal(service.FailureReason, refused[^1].Reason);
+        Assert.Contains("failed on 8 tiles in a row", service.FailureReason);
+
+        broken = false;
+        service.Tick();
+        Assert.NotNull(service.FailureReason);
+        now += TerrainTileService.RetryMilliseconds;
+        service.Tick();
+        Assert.Null(service.FailureReason);
+        service.Want("a", K(21), 0);
+        RuleFixtures.Until(() => ready.Count == 1, service.Tick);
+    }
 }
