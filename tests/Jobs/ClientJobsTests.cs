@@ -43,7 +43,7 @@ public class ClientJobsTests
         Games.ServerConfig(data, """{ "RequiredPrivilege": "terrainmaps" }""");
         using (var game = Games.Start(data))
         {
-            game.Line("not serving them: Terrain tiles on this server need the 'terrainmaps' privilege.");
+            game.Line("the server does not serve terrain tiles: Terrain tiles on this server need the 'terrainmaps' privilege.");
             Assert.Contains("need the 'terrainmaps' privilege", game.ClientCommand("terrainsampler tiles"));
         }
         Games.ServerConfig(data, """{ "NetworkSampling": false }""");
