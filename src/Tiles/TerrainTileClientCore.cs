@@ -374,8 +374,8 @@ internal sealed class TerrainTileClientCore : ITerrainTileSource, IDisposable
         // or not.
         if (data.Offset + data.Data.Length == data.Total)
         {
-            // Reported before any check on pending, because the body is stored on disk below even
-            // when no request still waits for it.
+            // Reported before any check, even for a body discarded below: the report only frees the
+            // server's send window, which holds each body it sent until its last bytes are reported.
             sendReceived?.Invoke(new TerrainTileReceived
             {
                 Step = data.Step,
