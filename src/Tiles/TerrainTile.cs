@@ -27,7 +27,7 @@ public sealed class TerrainTile
     public TerrainTile(TerrainTileKey key)
     {
         Step = key.Step; TileX = key.TileX; TileZ = key.TileZ;
-        int n = TerrainTileKey.SamplesPerSide * TerrainTileKey.SamplesPerSide;
+        int n = TerrainTileKey.ColumnCount;
         Height = new short[n];
         ClimateR = new byte[n]; ClimateG = new byte[n]; ClimateB = new byte[n];
         Rainfall = new byte[n];

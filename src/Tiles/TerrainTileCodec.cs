@@ -30,12 +30,12 @@ internal static class TerrainTileCodec
     public const int HeaderBytes = 4 + 1 + 1 + 4 + 4 + 2 + 2 + 4 + 32;
     public const ushort AllFields = 0xFF;
 
-    const int Edge = 129;
-    const ushort TileSize = 128;
+    const int Edge = TerrainTileKey.SamplesPerSide;
+    const ushort TileSize = TerrainTileKey.Cells;
     /// <summary>
     /// 129 × 129 = 16,641 samples per field, so the planes take 11 × 16,641 = 183,051 bytes.
     /// </summary>
-    const int Columns = Edge * Edge;
+    const int Columns = TerrainTileKey.ColumnCount;
     /// <summary>height LE16 + climate RGB + rainfall + forest + shrub LE16 + rock.</summary>
     const int PlaneBytes = Columns * 2 + Columns + Columns + Columns + Columns + Columns * 2 + Columns * 2 + Columns;
     /// <summary>

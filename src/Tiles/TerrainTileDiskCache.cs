@@ -128,7 +128,7 @@ internal sealed partial class TerrainTileDiskCache : IDisposable
                 foreach ((string path, long size, DateTime _) in found) {
                     Touch(path, size);
                     if (string.Equals(Path.GetDirectoryName(path), directory, StringComparison.OrdinalIgnoreCase)
-                        && TryKey(path, out TerrainTileKey key) && size > 54) {
+                        && TryKey(path, out TerrainTileKey key) && size > TerrainTileCodec.HeaderBytes) {
                         index[key] = size;
                     }
                 }

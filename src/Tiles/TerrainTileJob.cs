@@ -14,7 +14,7 @@ internal sealed class TerrainTileJob
     /// <summary>
     /// 129 by 129 gives 16,641 columns per tile.
     /// </summary>
-    const int GridEdge = 129;
+    const int GridEdge = TerrainTileKey.SamplesPerSide;
 
     public readonly TerrainTileKey Key;
     public readonly TerrainTile Tile;
@@ -29,13 +29,13 @@ internal sealed class TerrainTileJob
         Tile = new TerrainTile(key);
     }
 
-    public bool Sampled => Next >= GridEdge * GridEdge;
+    public bool Sampled => Next >= TerrainTileKey.ColumnCount;
 
     public void Sample(Func<int, int, TerrainColumnSample> sample, int mapSizeX, int mapSizeZ,
         double budgetMilliseconds, Func<int> throttleMilliseconds, CancellationToken token)
     {
         var watch = Stopwatch.StartNew();
-        while (Next < GridEdge * GridEdge) {
+        while (Next < TerrainTileKey.ColumnCount) {
             // Row-major position: Next 130 is i 1, j 1.
             int i = Next % GridEdge;
             int j = Next / GridEdge;

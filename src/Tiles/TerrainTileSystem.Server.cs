@@ -158,7 +158,7 @@ public sealed partial class TerrainTileSystem
     {
         // The owner of the server's own requests, which OnTileReady and OnTileRefused route to the
         // local source.
-        if (owner == "\u0001server") return TerrainTileOwner.Unlimited;
+        if (owner == TerrainTileLocalSource.Owner) return TerrainTileOwner.Unlimited;
         if (!config.NetworkSampling) return TerrainTileOwner.Denied("This server does not serve terrain tiles to clients: NetworkSampling is off in renravo.json.");
         if (sapi!.World.PlayerByUid(owner) is not IServerPlayer player) return TerrainTileOwner.Denied("Not connected.");
         // A blank privilege lets every connected player in.
@@ -173,13 +173,13 @@ public sealed partial class TerrainTileSystem
     /// <summary>The server's own tiles go to its local requests, a client's to the sender's queue.</summary>
     private void OnTileReady(string owner, TerrainTileKey key, byte[] data)
     {
-        if (owner == "\u0001server") local!.Ready(key, data);
+        if (owner == TerrainTileLocalSource.Owner) local!.Ready(key, data);
         else sender!.Enqueue(owner, key, data);
     }
 
     private void OnTileRefused(string owner, TerrainTileKey key, string reason)
     {
-        if (owner == "\u0001server") local!.Refused(key, reason);
+        if (owner == TerrainTileLocalSource.Owner) local!.Refused(key, reason);
         else sender!.Refuse(owner, key, reason);
     }
 

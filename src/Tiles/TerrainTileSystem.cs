@@ -36,10 +36,10 @@ public sealed partial class TerrainTileSystem : ModSystem
     public static TerrainTileSystem? ClientInstance { get; private set; }
 
     /// <summary>Cells a tile covers a side, the same at every step.</summary>
-    public static int TileCells => 128;
+    public static int TileCells => TerrainTileKey.Cells;
 
     /// <summary>Samples a tile carries a side: a column per tile corner, so every tile meets its neighbours'.</summary>
-    public static int TileSamples => 129;
+    public static int TileSamples => TerrainTileKey.SamplesPerSide;
 
     /// <summary>Whether tiles can be got here: always on the server, and on a client once a server has answered.</summary>
     public bool Available { get; private set; }
@@ -72,7 +72,7 @@ public sealed partial class TerrainTileSystem : ModSystem
     public override double ExecuteOrder() => 0.02;
 
     /// <summary>The index a cell coordinate falls into at a step: tiles overlap by one sample, so there is exactly one.</summary>
-    public static int TileIndexOf(int step, int world) => (int)Math.Floor(world / (double)(128 * step));
+    public static int TileIndexOf(int step, int world) => (int)Math.Floor(world / (double)(TerrainTileKey.Cells * step));
 
     /* On every side, which this one is only finds out when it starts */
 
@@ -183,17 +183,17 @@ public sealed partial class TerrainTileSystem : ModSystem
     {
         TerrainTileConfig loaded;
         // LoadModConfig gives null when the file is missing, and then the defaults are used.
-        try { loaded = api.LoadModConfig<TerrainTileConfig>("renravo.json") ?? new TerrainTileConfig(); }
+        try { loaded = api.LoadModConfig<TerrainTileConfig>(TerrainTileConfig.FileName) ?? new TerrainTileConfig(); }
         catch (Exception exception)
         {
-            api.Logger.Warning("{0}", LogPrefix + "renravo.json could not be read, so the defaults are used: " + exception.Message);
+            api.Logger.Warning("{0}", LogPrefix + TerrainTileConfig.FileName + " could not be read, so the defaults are used: " + exception.Message);
             loaded = new TerrainTileConfig();
             // A file that exists but cannot be read is not overwritten with the defaults.
             store = false;
         }
         // Clamped before storing, so only values in range are written back.
         loaded.Clamp();
-        if (store) api.StoreModConfig(loaded, "renravo.json");
+        if (store) api.StoreModConfig(loaded, TerrainTileConfig.FileName);
         return loaded;
     }
 

@@ -32,8 +32,8 @@ internal static class TerrainTileWorldIdentity
         return TerrainTileIdentity.Hash(writer =>
         {
             writer.Write("renravo-tiles");
-            writer.Write(1);
-            writer.Write((byte)1);
+            writer.Write(TerrainTileIdentity.AlgorithmRevision);
+            writer.Write(TerrainTileCodec.FormatVersion);
             writer.Write(samplerVersion);
             writer.Write(gameVersion);
             // Seed alone and map size alone are both interchangeable between two saves:
