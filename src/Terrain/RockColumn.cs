@@ -25,7 +25,7 @@ public static class RockColumn
         Span<int> loss = stackalloc int[4];
         // i fills upward from 1 and j downward from height; the column is filled when they cross.
         int i = 1, j = height;
-        int o = -1;
+        int stratum = -1;
         int last = 0;
         bool lastTopDown = false;
         var toMine = 0f;
@@ -34,11 +34,11 @@ public static class RockColumn
             // toMine counts the blocks still left in the current stratum.
             if ((toMine -= 1f) <= 0f)
             {
-                if (++o >= strata.Length) break;
-                var (topDown, g, sedimentary, defaultRock) = strata[o];
+                if (++stratum >= strata.Length) break;
+                var (topDown, g, sedimentary, defaultRock) = strata[stratum];
                 last = g;
                 lastTopDown = topDown;
-                toMine = Math.Min(groupMax[g] * distort - loss[g], thickness(o));
+                toMine = Math.Min(groupMax[g] * distort - loss[g], thickness(stratum));
                 // Example: with j = 120 and seaLevel = 110, a sedimentary stratum loses 5 blocks.
                 if (sedimentary) toMine -= Math.Max(0, j - seaLevel) * 0.5f;
                 // Strata under 2 blocks are skipped; -1 makes the next pass move straight to the
@@ -67,12 +67,12 @@ public static class RockColumn
             loss[last]++;
             if (lastTopDown)
             {
-                if (j == height) return o;
+                if (j == height) return stratum;
                 j--;
             }
             else
             {
-                if (i == height) return o;
+                if (i == height) return stratum;
                 i++;
             }
         }

@@ -68,7 +68,7 @@ internal sealed partial class TerrainTileDiskCache : IDisposable
         unusedFor = unusedDays > 0 ? TimeSpan.FromDays(unusedDays) : TimeSpan.Zero;
         // Clamped to 1 to 65536 MiB and widened to long before multiplying, so 200 gives
         // 209,715,200 bytes and 0 gives 1 MiB without int overflow.
-        limit = Math.Clamp(megabytes, 1, MaxFiles) * 1024L * 1024L;
+        limit = Math.Clamp(megabytes, 1, 65536) * 1024L * 1024L;
         this.log = log;
         thread = new Thread(Run) { IsBackground = true, Name = "Terrain Sampler tile disk cache" };
         thread.Start();
@@ -491,8 +491,8 @@ internal sealed partial class TerrainTileDiskCache : IDisposable
 
     void Touch(string path, long size)
     {
-        if (files.TryGetValue(path, out (long Old, LinkedListNode<string> Node) old)) {
-            bytes -= old.Old;
+        if (files.TryGetValue(path, out (long Size, LinkedListNode<string> Node) old)) {
+            bytes -= old.Size;
             order.Remove(old.Node);
             order.AddLast(old.Node);
             files[path] = (size, old.Node);
@@ -505,12 +505,12 @@ internal sealed partial class TerrainTileDiskCache : IDisposable
     bool Forget(string path, out long size)
     {
         size = 0;
-        if (!files.Remove(path, out (long Old, LinkedListNode<string> Node) old)) {
+        if (!files.Remove(path, out (long Size, LinkedListNode<string> Node) old)) {
             return false;
         }
         order.Remove(old.Node);
-        bytes -= old.Old;
-        size = old.Old;
+        bytes -= old.Size;
+        size = old.Size;
         // Only own-folder files have index keys to drop.
         if (string.Equals(Path.GetDirectoryName(path), directory, StringComparison.OrdinalIgnoreCase)
             && TryKey(path, out TerrainTileKey key)) {

@@ -221,23 +221,23 @@ internal sealed class TerrainTileSender : ITerrainTileQueue
         {
             if (!clients.TryGetValue(uid, out var client)) continue;
             var want = wanted(client.Uid);
-            var out2 = Sending(client.Uid);
+            var sending = Sending(client.Uid);
             // Owed nothing and telling nothing: nothing for a button to be blocked behind.
             // LastProgress resets when something next becomes pending.
-            if ((want == 0 && out2 == 0) || client.LastProgress == long.MinValue) { client.LastProgress = now; continue; }
+            if ((want == 0 && sending == 0) || client.LastProgress == long.MinValue) { client.LastProgress = now; continue; }
             if (now - client.LastProgress < ProgressMilliseconds) continue;
             client.LastProgress = now;
-            sendProgress(client.Uid, new TerrainTileProgress { Wanted = want, Sending = out2, Making = making, Waiting = waiting });
+            sendProgress(client.Uid, new TerrainTileProgress { Wanted = want, Sending = sending, Making = making, Waiting = waiting });
         }
     }
 
     private int SendRefusals(Client client)
     {
         var batch = client.Refusals.Peek();
-        var keys = Math.Min(batch.Keys.Count, 4096);
-        var sent = batch.Keys.GetRange(0, keys);
-        batch.Keys.RemoveRange(0, keys);
-        client.RefusalCount -= keys;
+        var count = Math.Min(batch.Keys.Count, 4096);
+        var sent = batch.Keys.GetRange(0, count);
+        batch.Keys.RemoveRange(0, count);
+        client.RefusalCount -= count;
         if (batch.Keys.Count == 0)
         {
             client.Refusals.Dequeue();
@@ -250,9 +250,9 @@ internal sealed class TerrainTileSender : ITerrainTileQueue
         if (client.RefusalCount == 0) client.RefusalsDropped = false;
 
         sendRefused(client.Uid, TerrainTileRefused.For(sent, batch.Reason));
-        TilesRefused += keys;
+        TilesRefused += count;
         RefusalsSent++;
-        return 16 + batch.Reason.Length * 3 + keys * 12;
+        return 16 + batch.Reason.Length * 3 + count * 12;
     }
 
     private Client ClientFor(string uid)
