@@ -269,13 +269,12 @@ public sealed class RockStrataSampler
         // The buffer is per thread, so columns need no lock. It is replaced whenever its length
         // differs from the province count, because the field is static and shared by every
         // sampler.
-        float[]? scratch = weightScratch;
-        if (scratch == null || scratch.Length != provinces.Variants.Length)
+        float[]? weights = weightScratch;
+        if (weights == null || weights.Length != provinces.Variants.Length)
         {
-            scratch = new float[provinces.Variants.Length];
-            weightScratch = scratch;
+            weights = new float[provinces.Variants.Length];
+            weightScratch = weights;
         }
-        float[] weights = scratch;
         region.Provinces.WeightsAt(
             rdx * inv * GlobalConstants.ChunkSize + lx * inv,
             rdz * inv * GlobalConstants.ChunkSize + lz * inv,
@@ -325,9 +324,7 @@ public sealed class RockStrataSampler
             },
             top, chanceMul);
         // A negative result means no stratum was chosen, and the default rock is used.
-        string code = stratum >= 0 ? codes[stratum] : defaultCode;
-
-        return code;
+        return stratum >= 0 ? codes[stratum] : defaultCode;
     }
 
     /// <summary>

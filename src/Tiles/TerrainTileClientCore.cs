@@ -35,8 +35,8 @@ internal sealed class TerrainTileClientCore : ITerrainTileSource, IDisposable
     private readonly Action<TerrainTileWant> send;
     // Sent while the server has not yet answered this connection.
     private readonly Action? sendHello;
-    // Reports that a tile arrived whole, so the server can keep what it holds about the client's disk in
-    // step with the wire. Null where nothing is kept to be out of step with.
+    // Reports that a tile arrived whole, so the server can free its send window for the next body. Null
+    // where no server is listening for it, as in tests.
     private readonly Action<TerrainTileReceived>? sendReceived;
     private readonly Func<string, TerrainTileDiskCache> openDisk;
     private readonly Action<string>? log;
@@ -299,7 +299,7 @@ internal sealed class TerrainTileClientCore : ITerrainTileSource, IDisposable
             && TerrainTileIdentity.IsValid(status.Identity);
 
         var reason = status.Protocol != 1
-            ? $"The server speaks tile protocol {status.Protocol}; this client speaks {1}. Update the terrain sampler on both."
+            ? $"The server speaks tile protocol {status.Protocol}; this client speaks 1. Update the terrain sampler on both."
             : status.Available
                 ? ""
                 : status.Reason;

@@ -51,7 +51,7 @@ internal static class TerrainTileCodec
         var palette = EncodePalette(tile.RockCodes);
         var rawLength = PlaneBytes + palette.Length;
         var raw = new byte[rawLength];
-        var byteAt = (Span<byte>)raw;
+        Span<byte> byteAt = raw;
         var offset = 0;
         Write16(MemoryMarshal.Cast<short, ushort>(tile.Height.AsSpan()), byteAt, ref offset);
         Write8(tile.ClimateR, byteAt, ref offset);

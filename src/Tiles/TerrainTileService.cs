@@ -156,8 +156,7 @@ internal sealed class TerrainTileService : IDisposable
         if (!set.Contains(key))
         {
             // Something the queue already promised this connection needs nothing more.
-            bool onItsWay = queue?.OnItsWay(owner, key) ?? false;
-            if (onItsWay) return;
+            if (queue?.OnItsWay(owner, key) ?? false) return;
             // The limit counts this connection's wanted set plus whatever its queue still holds. A
             // key already in the set only has its priority updated and is never refused here.
             if (set.Count + (queue?.Count(owner) ?? 0) >= settings.MaxWantedTiles)

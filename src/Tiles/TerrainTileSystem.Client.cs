@@ -86,7 +86,7 @@ public sealed partial class TerrainTileSystem
     {
         var core = client!;
         MirrorClient();
-        (capi as ICoreAPI)?.Logger.Notification("{0}", LogPrefix + (core.Available
+        capi?.Logger.Notification("{0}", LogPrefix + (core.Available
             ? $"the server serves terrain tiles, identity {core.Identity[..12]}."
             : "the server does not serve terrain tiles: " + core.UnavailableReason));
     }

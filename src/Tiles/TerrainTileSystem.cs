@@ -74,7 +74,7 @@ public sealed partial class TerrainTileSystem : ModSystem
     /// <summary>The index a cell coordinate falls into at a step: tiles overlap by one sample, so there is exactly one.</summary>
     public static int TileIndexOf(int step, int world) => (int)Math.Floor(world / (double)(TerrainTileKey.Cells * step));
 
-    /* On every side, which this one is only finds out when it starts */
+    /* On every side: which side this one is, it finds out only when it starts */
 
     /// <summary>Asks for the tile at these indices: found in memory and disk or generated at once, otherwise handed asynchronously.</summary>
     /// <remarks>
